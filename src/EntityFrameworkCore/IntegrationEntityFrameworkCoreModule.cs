@@ -11,7 +11,7 @@ using Volo.Abp.Modularity;
 namespace Melteria.Integration.EntityFrameworkCore;
 
 [DependsOn(
-    typeof(sharedEntityFrameworkCoreModule),
+    typeof(SharedEntityFrameworkCoreModule),
     typeof(IntegrationDomainModule),
     typeof(AbpEntityFrameworkCoreModule)
     )]

@@ -6,6 +6,6 @@ using Volo.Abp.Modularity;
 
 namespace Melteria.Shared.EntityFrameworkCore;
 
-public class sharedEntityFrameworkCoreModule : AbpModule
+public class SharedEntityFrameworkCoreModule : AbpModule
 {
 }
