@@ -3,7 +3,6 @@
  */
 using Microsoft.EntityFrameworkCore;
 using Volo.Abp;
-using Melteria.Integration.EntityFrameworkCore;
 
 namespace Melteria.Integration.EntityFrameworkCore;
 
